@@ -313,7 +313,7 @@ namespace CADGuard.App
             {
                 // Only the Suspected group is counted here. The total of uncertain files appears
                 // on the uncertain card.
-                SetStatus(DotGray, "本次未检测到病毒", "有 " + _uncertain.Count(i => i.Group == FileReviewGroup.Suspected) + " 个文件建议检查，其他文件已分组列出。", StatusIndicator.Info);
+                SetStatus(DotGray, "本次未检测到病毒", "有 " + _uncertain.Count(i => i.Group == FileReviewGroup.ReviewBeforeCleaning) + " 个文件建议检查，其他文件已分组列出。", StatusIndicator.Info);
                 SetFeedback(GrayText, "检查完成，用时 " + seconds + " 秒。");
                 ResultCard.Visibility = Visibility.Collapsed;
             }
@@ -377,7 +377,7 @@ namespace CADGuard.App
         {
             if (_uncertain.Count > 0)
             {
-                UncertainText.Text = "建议检查 " + _uncertain.Count(i => i.Group == FileReviewGroup.Suspected) + " 个 · 共 " + _uncertain.Count + " 个文件可分组查看";
+                UncertainText.Text = "建议检查 " + _uncertain.Count(i => i.Group == FileReviewGroup.ReviewBeforeCleaning) + " 个 · 共 " + _uncertain.Count + " 个文件可分组查看";
                 UncertainCard.Visibility = Visibility.Visible;
             }
             else
@@ -405,7 +405,7 @@ namespace CADGuard.App
                 SetStatus(DotGray, "本次未检测到病毒",
                     _uncertain.Count == 0
                         ? "所选文件已隔离，可在隔离区恢复。"
-                        : "有 " + _uncertain.Count(i => i.Group == FileReviewGroup.Suspected) + " 个文件建议检查，其他文件已分组列出。",
+                        : "有 " + _uncertain.Count(i => i.Group == FileReviewGroup.ReviewBeforeCleaning) + " 个文件建议检查，其他文件已分组列出。",
                     StatusIndicator.Info);
             }
             RefreshHistoryList();

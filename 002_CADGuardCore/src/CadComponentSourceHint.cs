@@ -4,6 +4,15 @@ using System.Linq;
 
 namespace CADGuard.Core
 {
+    public enum CadComponentSourceKind
+    {
+        Tianzheng,
+        AutodeskMenu,
+        ExpressTools,
+        AutodeskArchitecture,
+        DevelopmentFixture
+    }
+
     public sealed class CadComponentSourceHint
     {
         public CadComponentSourceKind Kind { get; }

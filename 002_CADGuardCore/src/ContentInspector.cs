@@ -31,6 +31,12 @@ namespace CADGuard.Core
             new ContentInspection(false, "");
     }
 
+    // 对单个扫描候选做内容判定的接口。
+    public interface IContentInspector
+    {
+        ContentInspection Inspect(ScanCandidate candidate);
+    }
+
     // 默认实现：先做文件名确认，再做内容抽样。读盘上限以小常数约束；
     // 遇到重解析点或读盘失败时一律返回 NotConfirmed。
     public sealed class ContentInspector : IContentInspector
@@ -807,6 +813,14 @@ namespace CADGuard.Core
         }
     }
 
+    public enum FileReviewGroup
+    {
+        ReviewBeforeCleaning,
+        ProbablySafe,
+        NeedsTechnicalConfirmation,
+        EmptyFile
+    }
+
     public sealed class FileReviewInfo
     {
         public FileReviewGroup Group { get; }
@@ -817,11 +831,11 @@ namespace CADGuard.Core
             {
                 switch (Group)
                 {
-                    case FileReviewGroup.Component:
+                    case FileReviewGroup.ProbablySafe:
                         return "可能正常组件";
-                    case FileReviewGroup.Test:
+                    case FileReviewGroup.NeedsTechnicalConfirmation:
                         return "测试文件";
-                    case FileReviewGroup.Empty:
+                    case FileReviewGroup.EmptyFile:
                         return "空文件";
                     default:
                         return "建议检查";

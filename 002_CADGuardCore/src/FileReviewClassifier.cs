@@ -7,8 +7,8 @@ using System.Text.RegularExpressions;
 
 namespace CADGuard.Core {
     /// <summary>
-    /// Sorts a flagged startup script into Empty, Component, Test or Review. Every path that cannot
-    /// prove a harmless match ends in Review, so an unknown file is never treated as harmless.
+    /// Sorts a flagged startup script into EmptyFile, ProbablySafe, NeedsTechnicalConfirmation or
+    /// ReviewBeforeCleaning. Every path that cannot prove a harmless match ends in ReviewBeforeCleaning, so an unknown file is never treated as harmless.
     /// </summary>
     public static class FileReviewClassifier {
         private const string ExpressMenu = "(defunacet-init-placemenu(/n)(if(menugroup\"EXPRESS\")(progn(setqn1)(while(<n24)(if(menucmd(strcat\"P\"(itoan)\".1=?\"))(setqn(+n1))(progn(if(>n3)(setqn(-n2))(setqn3))(menucmd(strcat\"p\"(itoan)\"=+EXPRESS.pop1\"))(setqn25)))))))(acet-init-placemenu)(princ)";
@@ -22,7 +22,7 @@ namespace CADGuard.Core {
             // A null finding and a candidate without a trusted identity both fall to Review before
             // any file access.
             if (candidate == null || !candidate.HasTrustedIdentity) return Review("文件内容没有读全，暂时无法判断。");
-            if (finding.Level == DetectionLevel.KnownMalicious || finding.Level == DetectionLevel.Suspicious || candidate.Verdict == "known") return Review("已检测到病毒，请检查处理结果。");
+            if (finding.Level == DetectionLevel.KnownMalicious || finding.Level == DetectionLevel.HighlySuspected || candidate.Verdict == "known") return Review("已检测到病毒，请检查处理结果。");
             string ext = Path.GetExtension(candidate.Name ?? "").ToLowerInvariant();
             if (ext != ".lsp" && ext != ".mnl" && ext != ".fas" && ext != ".vlx") return Review("文件用途不明，需要核实。");
             try {
@@ -59,7 +59,7 @@ namespace CADGuard.Core {
             if (bytes == null) return Review("无法读取文件。");
             // Only tab, LF, CR and space count as blank. An empty array also lands here, because
             // All is true on no elements.
-            if (bytes.All(b => b == 9 || b == 10 || b == 13 || b == 32)) return new FileReviewInfo(FileReviewGroup.Empty, "文件为空或只有空白，没有可执行代码。来源尚不清楚。");
+            if (bytes.All(b => b == 9 || b == 10 || b == 13 || b == 32)) return new FileReviewInfo(FileReviewGroup.EmptyFile, "文件为空或只有空白，没有可执行代码。来源尚不清楚。");
             // Code page 28591 maps each byte to exactly one char, so any byte sequence decodes
             // without loss or exception. The known texts below are compared against that mapping.
             string normalized = Normalize(Encoding.GetEncoding(28591).GetString(bytes));
@@ -72,10 +72,10 @@ namespace CADGuard.Core {
             if ((string.Equals(name, "acad.mnl", StringComparison.OrdinalIgnoreCase) && normalized == "(princ)") ||
                 (string.Equals(name, "acetmain.mnl", StringComparison.OrdinalIgnoreCase) && normalized == ExpressMenu) ||
                 (string.Equals(name, "AecArchxOE.mnl", StringComparison.OrdinalIgnoreCase) && normalized == ArchitectureMenu)) {
-                return new FileReviewInfo(FileReviewGroup.Component, "内容是 CAD 菜单初始化或组件加载代码，建议保留。未验证其加载的其他程序。");
+                return new FileReviewInfo(FileReviewGroup.ProbablySafe, "内容是 CAD 菜单初始化或组件加载代码，建议保留。未验证其加载的其他程序。");
             }
             if (string.Equals(name, "acaddoc.lsp", StringComparison.OrdinalIgnoreCase) && normalized == TianzhengStartup) {
-                return new FileReviewInfo(FileReviewGroup.Component, "内容是天正给排水模块的启动代码，建议保留。未验证其加载的其他程序。");
+                return new FileReviewInfo(FileReviewGroup.ProbablySafe, "内容是天正给排水模块的启动代码，建议保留。未验证其加载的其他程序。");
             }
             string[] parts = (path ?? "").Replace('/', '\\').Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
             // Test samples are recognised only under a folder named cadguard_poc or
@@ -85,13 +85,13 @@ namespace CADGuard.Core {
                 // and VariableMarker contain, so any log file name matches.
                 string sample = Regex.Replace(normalized, "\"D:/cadguard_poc/logs/[A-Za-z0-9_]+\\.txt\"", "\"<log>\"");
                 if (sample == Marker || sample == VariableMarker || sample == VariableMarker.Replace("file=acaddoc.lsp", "file=acad.lsp") || normalized == "(vl-load-com)" || normalized == "(setqpath(findfile\"base.dcl\"))") {
-                    return new FileReviewInfo(FileReviewGroup.Test, "内容是开发测试用的记录或初始化代码，不是病毒。无需隔离。");
+                    return new FileReviewInfo(FileReviewGroup.NeedsTechnicalConfirmation, "内容是开发测试用的记录或初始化代码，不是病毒。无需隔离。");
                 }
             }
             return Review(Path.GetExtension(name ?? "").Equals(".fas", StringComparison.OrdinalIgnoreCase) ? "这是编译后的 CAD 程序，暂时无法判断用途。" : "尚未确认文件用途，请先核实再处理。");
         }
 
-        private static FileReviewInfo Review(string reason) => new FileReviewInfo(FileReviewGroup.Review, reason);
+        private static FileReviewInfo Review(string reason) => new FileReviewInfo(FileReviewGroup.ReviewBeforeCleaning, reason);
 
         /// <summary>
         /// Drops ;-comments and whitespace outside strings and lower-cases code, while keeping

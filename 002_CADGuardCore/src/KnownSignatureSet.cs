@@ -13,7 +13,7 @@ namespace CADGuard.Core {
 public sealed class KnownSignatureSet {
   private readonly IDictionary<string,string> _labels; private readonly IList<KnownBehaviorRule> _behaviorRules; private readonly IList<string> _sources;
   private const string BuiltInResourceName="CADGuard.Core.Rules.KnownThreatRules.json";
-  private const string BuiltInResourceSha256="3e92fc801088849578c0d6995b753dd1c85735c7c481f0b92503328597a17761";
+  private const string BuiltInResourceSha256="d43d05c643ed5afb331bb275e5c2ae2f6a48741a7eed8f3898e7afacdf3dfe57";
   public string Version { get; private set; }
   public int Count { get { return _labels.Count; } }
   public int BehaviorCount { get { return _behaviorRules.Count; } }
@@ -105,5 +105,7 @@ public sealed class KnownSignatureSet {
     return matched!=null;
   }
 }
+/// <summary>规则加载结果：通过完整性校验并解析成功，或失败后安全退化为空集。</summary>
+public enum RuleLoadState { Loaded, FailedSafeEmpty }
 internal sealed class KnownBehaviorRule { internal string Id{get;set;} internal string Family{get;set;} internal string FileName{get;set;} internal int MinimumDistinctDirectories{get;set;} internal IList<string> CoLocatedWith{get;set;} internal string EvidenceStrength{get;set;} internal string Evidence{get;set;} internal IList<string> Sources{get;set;} }
 }

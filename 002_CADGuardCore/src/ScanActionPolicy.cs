@@ -27,6 +27,15 @@ namespace CADGuard.Core
         }
     }
 
+    /// <summary>风险等级，最严重的在前（检测结果按此排序）。</summary>
+    public enum DetectionLevel
+    {
+        KnownMalicious,
+        ContentConfirmed,
+        HighlySuspected,
+        SensitiveStartup
+    }
+
     /// <summary>
     /// 本轮检测发现(独立于 WinForms 的纯数据, 便于单元测试) = 扫描候选 + 风险分级 +
     /// 证据说明 + 清理选择状态。

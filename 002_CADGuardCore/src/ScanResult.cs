@@ -222,6 +222,28 @@ namespace CADGuard.Core
             }
         }
 
+        /// <summary>Worker 侧：按 TryParse 读取的字段集合与形状写出报告。</summary>
+        internal static string Serialize(ScanReport report)
+        {
+            var volumes = report.Volumes.Select(v => new Dictionary<string, object>
+            {
+                { "volume", v.Volume }, { "mode", v.Mode }, { "records", v.Records }, { "directories", v.Directories },
+                { "journalId", v.JournalId }, { "nextUsn", v.NextUsn }, { "cleaned", v.Cleaned },
+                { "hits", v.Hits.Select(h => new Dictionary<string, object>
+                    {
+                        { "id", h.Id }, { "path", h.Path }, { "name", h.Name }, { "frn", h.Frn }, { "source", h.Source },
+                        { "missing", h.Missing }, { "length", h.Length }, { "sha256", h.Sha256 },
+                        { "volumeSerial", h.VolumeSerial }, { "fileIndex", h.FileIndex }, { "inspectError", h.InspectError },
+                        { "verdict", h.Verdict }, { "action", h.Action }, { "quarantineId", h.QuarantineId }
+                    }).ToList() }
+            }).ToList();
+            return new JavaScriptSerializer { MaxJsonLength = MaxPayloadChars, RecursionLimit = 16 }.Serialize(new Dictionary<string, object>
+            {
+                { "schema", report.Schema }, { "complete", report.Complete }, { "operationId", report.OperationId },
+                { "degraded", report.Degraded }, { "warnings", report.Warnings }, { "volumes", volumes }
+            });
+        }
+
         private static void ValidateLocalPath(string path, string name, string volume)
         {
             // Requires the X:\ form; "C:" alone, "C:foo" and UNC paths are all rejected.

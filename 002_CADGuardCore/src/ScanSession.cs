@@ -77,8 +77,10 @@ namespace CADGuard.Core
             // The session directory name is derived from this token, so it must match the
             // session-<32 lower hex> shape that IsWorkerResultPath requires.
             var sid = CoreText.RandomToken();
-            return new ScanSession(sid, CoreText.RandomToken(),
-                Path.Combine(DefaultRoot, "session-" + sid), CurrentUserSid());
+            var sessionDir = Path.Combine(DefaultRoot, "session-" + sid);
+            // The worker never creates the session directory, so it is made here as CreateAt does.
+            Directory.CreateDirectory(sessionDir);
+            return new ScanSession(sid, CoreText.RandomToken(), sessionDir, CurrentUserSid());
         }
 
         /// <summary>

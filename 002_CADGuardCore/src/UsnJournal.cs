@@ -90,6 +90,7 @@ namespace CADGuard.Core {
         public long NextUsn;
         public long MaximumUsn;
     }
+    public enum IncrementalPlan { FullRescan, Incremental }
     public static class ScanPlanner {
         /// <summary>
         /// 规划无副作用纯函数。不一致即全量，以防日志轮转或 USN 伪造漏扫。
