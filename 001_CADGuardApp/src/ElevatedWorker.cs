@@ -56,6 +56,11 @@ namespace CADGuard.App
                 failure = $"结果信封校验失败: {validationError}（exit={exitCode}）";
                 return null;
             }
+            if (!ScanSession.IsDefaultWorkerResultPathShape(session.ResultPath))
+            {
+                failure = $"结果路径不是默认会话路径（exit={exitCode}）";
+                return null;
+            }
             if (!ScanReportCodec.TryParse(payload, out var report, out var parseError))
             {
                 failure = $"{parseError}（exit={exitCode}）";
@@ -152,9 +157,8 @@ namespace CADGuard.App
             var distDir = Path.GetDirectoryName(mainExe);
             workerExe = Path.Combine(distDir, "CADGuard.ScanWorker.exe");
             // The worker is expected in the same folder as the running exe and is checked against
-            // a fixed hash before it is trusted.
-            var guard = ElevatedLaunchGuard.Verify(workerExe, mainExe, false,
-                "3E460E11A14355DEFB7608D3B4C4E2C89EB2EA948914F645348D0B8F0AACF34C");
+            // the fingerprint of the worker built with it before it is trusted.
+            var guard = ElevatedLaunchGuard.Verify(workerExe, mainExe, false, WorkerFingerprint.Sha256);
             if (!guard.Pass)
             {
                 failure = $"提权 Worker 信任校验失败: {guard.Detail}";

@@ -150,6 +150,11 @@ namespace CADGuard.App
                 MessageBox.Show(this, "请先勾选要隔离的文件。", "隔离所选", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
+            if (!ScanActionPolicy.CanQuarantine(_report, _busy, selected.Select(u => u.Finding)))
+            {
+                SetStatus(Orange, "本次检查不完整，不能隔离；请重新检查后再试。");
+                return;
+            }
             // Caps a run at 256 files; larger selections are refused outright rather than split.
             if (selected.Length > 256)
             {
@@ -410,7 +415,8 @@ namespace CADGuard.App
         private void UpdateControls()
         {
             int selectedCount = _visible.Count(u => u.Selected && u.CanQuarantine);
-            QuarantineButton.IsEnabled = !_busy && !ElevatedWorker.ElevationBlocked && selectedCount > 0;
+            QuarantineButton.IsEnabled = !ElevatedWorker.ElevationBlocked
+                && ScanActionPolicy.CanQuarantine(_report, _busy, _visible.Where(u => u.Selected).Select(u => u.Finding));
             QuarantineButton.Content = selectedCount == 0 ? "隔离所选文件" : "隔离选中的 " + selectedCount + " 个文件";
             GroupSelector.IsEnabled = !_busy;
             QuarantineStoreButton.IsEnabled = !_busy;
