@@ -52,6 +52,17 @@ namespace CADGuard.Tests
         }
 
         [Fact]
+        public void CADGuardExeTrustsTheWorkerBuiltBesideIt()
+        {
+            var appDir = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "CADGuard.Tests"), "001_CADGuardApp");
+            var app = System.Reflection.Assembly.ReflectionOnlyLoadFrom(Path.Combine(appDir, "CADGuard.exe"));
+            var fingerprint = (string)app.GetType("CADGuard.App.WorkerFingerprint").GetField("Sha256").GetRawConstantValue();
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var worker = File.OpenRead(Path.Combine(appDir, "CADGuard.ScanWorker.exe")))
+                Assert.Equal(BitConverter.ToString(sha.ComputeHash(worker)).Replace("-", ""), fingerprint);
+        }
+
+        [Fact]
         public void BadArgumentsWriteNothing()
         {
             var id = Token();
