@@ -311,7 +311,7 @@ namespace CADGuard.App
             }
             else if (_view.Uncertain.Count > 0)
             {
-                // Only the Suspected group is counted here. The total of uncertain files appears
+                // Only the ReviewBeforeCleaning group is counted here. The total of uncertain files appears
                 // on the uncertain card.
                 SetStatus(DotGray, "本次未检测到病毒", "有 " + _uncertain.Count(i => i.Group == FileReviewGroup.ReviewBeforeCleaning) + " 个文件建议检查，其他文件已分组列出。", StatusIndicator.Info);
                 SetFeedback(GrayText, "检查完成，用时 " + seconds + " 秒。");

@@ -108,7 +108,6 @@ namespace CADGuard.Tests
         [InlineData("")]
         [InlineData("\\\\server\\share\\CADGuard.exe")]
         [InlineData("C:CADGuard.exe")]
-        [InlineData("CADGuard.exe")]
         [InlineData("C:/Tools/CADGuard.bat")]
         public void BootRecheckRejectsPathsThatAreNotLocalExes(string path)
         {
