@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Script.Serialization;
+using static CADGuard.Core.ScanReportCodec;
 namespace CADGuard.Core {
 /// <summary>
 /// Result of a quarantine action. Setters are internal, so only this assembly fills it in.
@@ -89,24 +90,6 @@ public static class WorkerActionReportCodec {
     return new JavaScriptSerializer { MaxJsonLength = MaxPayloadChars }.Serialize(new Dictionary<string, object> {
       { "schema", CurrentSchema }, { "action", report.Action }, { "complete", report.Complete }, { "items", items }, { "warnings", report.Warnings }
     });
-  }
-  private static Dictionary<string, object> AsObject(object value, string field) => value as Dictionary<string, object> ?? throw new FormatException(field + " 必须是对象");
-  private static object[] AsArray(object value, string field, int max) {
-    if (!(value is object[] items)) throw new FormatException(field + " 必须是数组");
-    if (items.Length > max) throw new FormatException(field + " 超过数量上限");
-    return items;
-  }
-  private static string AsString(object value, string field, int max) {
-    if (!(value is string s) || s.Length > max) throw new FormatException(field + " 必须是有界字符串");
-    return s;
-  }
-  private static bool AsBool(object value, string field) {
-    if (!(value is bool b)) throw new FormatException(field + " 必须是布尔值");
-    return b;
-  }
-  private static void RequireExactKeys(Dictionary<string, object> obj, params string[] expected) {
-    var set = new HashSet<string>(expected, StringComparer.Ordinal);
-    if (obj.Count != set.Count || obj.Keys.Any(k => !set.Contains(k)) || set.Any(k => !obj.ContainsKey(k))) throw new FormatException("对象字段集合不匹配");
   }
 }
 }

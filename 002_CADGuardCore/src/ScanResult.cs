@@ -259,20 +259,20 @@ namespace CADGuard.Core
                 throw new FormatException("候选路径/文件名/卷不一致");
         }
 
-        private static Dictionary<string, object> AsObject(object value, string field) =>
+        internal static Dictionary<string, object> AsObject(object value, string field) =>
             value as Dictionary<string, object> ?? throw new FormatException(field + " 必须是对象");
-        private static object[] AsArray(object value, string field, int max)
+        internal static object[] AsArray(object value, string field, int max)
         {
             if (!(value is object[] items)) throw new FormatException(field + " 必须是数组");
             if (items.Length > max) throw new FormatException(field + " 超过数量上限");
             return items;
         }
-        private static string AsString(object value, string field, int max)
+        internal static string AsString(object value, string field, int max)
         {
             if (!(value is string s) || s.Length > max) throw new FormatException(field + " 必须是有界字符串");
             return s;
         }
-        private static bool AsBool(object value, string field)
+        internal static bool AsBool(object value, string field)
         {
             if (!(value is bool b)) throw new FormatException(field + " 必须是布尔值");
             return b;
@@ -300,7 +300,7 @@ namespace CADGuard.Core
             foreach (var item in AsArray(value, field, max)) result.Add(AsString(item, field + "[]", MaxMessages));
             return result;
         }
-        private static void RequireExactKeys(Dictionary<string, object> obj, params string[] expected)
+        internal static void RequireExactKeys(Dictionary<string, object> obj, params string[] expected)
         {
             var expectedSet = new HashSet<string>(expected, StringComparer.Ordinal);
             // The key check compares both the count and membership in each direction; with ordinal
