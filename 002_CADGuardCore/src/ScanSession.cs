@@ -89,9 +89,9 @@ namespace CADGuard.Core
         /// </summary>
         public static ScanSession CreateAt(string rootBase)
         {
-            // UNC paths are rejected before GetFullPath, so a session root can never be on a
-            // network share.
-            if (string.IsNullOrWhiteSpace(rootBase) || rootBase.StartsWith(@"\\", StringComparison.Ordinal))
+            // UNC paths, with either slash, are rejected before GetFullPath, so a session root can
+            // never be on a network share.
+            if (string.IsNullOrWhiteSpace(rootBase) || rootBase.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal))
             {
                 throw new ArgumentException("会话根必须是本地绝对路径");
             }
@@ -197,9 +197,9 @@ namespace CADGuard.Core
         /// <summary>拒绝 UNC/宿主混用及父/结果本身链上任何重解析点；不会创建或替换路径。</summary>
         public static bool IsWorkerResultPath(string resultPath)
         {
-            // Paths starting with \\ are rejected before GetFullPath, so UNC and device paths
-            // never reach the filesystem checks.
-            if (string.IsNullOrWhiteSpace(resultPath) || resultPath.StartsWith(@"\\", StringComparison.Ordinal)) return false;
+            // Paths starting with two slashes of either kind are rejected before GetFullPath, so UNC
+            // and device paths never reach the filesystem checks.
+            if (string.IsNullOrWhiteSpace(resultPath) || resultPath.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal)) return false;
             string full;
             try { full = Path.GetFullPath(resultPath); } catch { return false; }
             if (!string.Equals(Path.GetFileName(full), "result.json", StringComparison.OrdinalIgnoreCase)) return false;

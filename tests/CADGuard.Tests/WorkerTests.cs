@@ -78,6 +78,8 @@ namespace CADGuard.Tests
             Assert.NotEqual(0, Program.Main(new[] { "--list-quarantine", "--json", _result, "--nonce", "nonce", "--caller-sid", "S-1-5-21-1000" }));
             Assert.NotEqual(0, Program.Main(new[] { "--list-quarantine", "--json", _result, "--nonce", Nonce }));
             Assert.NotEqual(0, Program.Main(new[] { "--list-quarantine", "--json", Path.Combine(Root, "result.json"), "--nonce", Nonce, "--caller-sid", "S-1-5-21-1000" }));
+            // Two leading forward slashes name a network share on Windows, as two backslashes do.
+            Assert.NotEqual(0, Program.Main(new[] { "--list-quarantine", "--json", "/" + _result, "--nonce", Nonce, "--caller-sid", "S-1-5-21-1000" }));
             Assert.False(File.Exists(_result));
             Assert.False(Directory.Exists(Program.DataDirectory));
         }
