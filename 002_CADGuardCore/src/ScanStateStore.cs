@@ -347,8 +347,8 @@ namespace CADGuard.Core
                 }
                 s.Hits.Add(new ScanHit
                 {
-                    Path = Unescape(path),
-                    Name = Unescape(name),
+                    Path = path,
+                    Name = name,
                     Frn = frn,
                     Source = source,
                     Missing = missingText.Trim().StartsWith("true", StringComparison.Ordinal)
@@ -454,13 +454,6 @@ namespace CADGuard.Core
         private static string Escape(string s)
         {
             return CoreText.EscapeJson(s);
-        }
-
-        private static string Unescape(string s)
-        {
-            // This undoes only escaped quotes and backslashes, and TryGet has already unescaped
-            // the value once before this runs.
-            return (s ?? "").Replace("\\\"", "\"").Replace("\\\\", "\\");
         }
 
         /// <summary>payload 的 SHA256 摘要（小写十六进制，测试可见）。</summary>

@@ -82,14 +82,15 @@ namespace CADGuard.Tests
             var store = new ScanStateStore(Path.Combine(Root, "state"));
             var state = new ScanVolumeState { Volume = "E", VolumeSerial = 0xA1B2C3D4, JournalId = 0x01D0000000000042, NextUsn = 4096, TimestampUtc = DateTime.UtcNow };
             state.Hits.Add(new ScanHit { Path = "E:\\a \"q\"\\acad.fas", Name = "acad.fas", Frn = 0x0005000000001234, Source = "full", Missing = true });
+            state.Hits.Add(new ScanHit { Path = "\\\\?\\E:\\b\\acad.lsp", Name = "acad.lsp", Frn = 7, Source = "incremental" });
             var path = store.Commit(state);
 
             var loaded = store.TryLoad('E');
             Assert.Equal(0xA1B2C3D4u, loaded.VolumeSerial);
             Assert.Equal(state.JournalId, loaded.JournalId);
             Assert.Equal(4096, loaded.NextUsn);
-            var hit = Assert.Single(loaded.Hits);
-            Assert.Equal(state.Hits[0].Path, hit.Path);
+            Assert.Equal(state.Hits.Select(h => h.Path), loaded.Hits.Select(h => h.Path));
+            var hit = loaded.Hits[0];
             Assert.Equal(0x0005000000001234ul, hit.Frn);
             Assert.True(hit.Missing);
             Assert.Empty(Directory.GetFiles(Path.Combine(Root, "state"), "*.tmp"));
