@@ -216,7 +216,8 @@ namespace CADGuard.Core
                     throw new FormatException("complete 与隔离失败项矛盾");
                 report = parsed; return true;
             }
-            catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is FormatException || ex is OverflowException)
+            catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is FormatException || ex is OverflowException
+                || ex is NotSupportedException || ex is System.IO.PathTooLongException)
             {
                 failure = "扫描结果协议校验失败: " + ex.Message; return false;
             }
