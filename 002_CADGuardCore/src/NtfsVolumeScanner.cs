@@ -92,7 +92,7 @@ namespace CADGuard.Core
         public UsnJournalInfo QueryJournal()
         {
             // Output layout read below: journal id at 0, first USN at 8, next USN at 16, maximum
-            // USN at 24.
+            // USN at 32 (the lowest valid USN at 24 is not read).
             byte[] data = new byte[128];
             uint returned;
             if (!UsnNative.DeviceIoControl(_handle, UsnNative.FSCTL_QUERY_USN_JOURNAL, null, 0,
@@ -114,7 +114,7 @@ namespace CADGuard.Core
                 JournalId = BitConverter.ToUInt64(data, 0),
                 FirstUsn = BitConverter.ToInt64(data, 8),
                 NextUsn = BitConverter.ToInt64(data, 16),
-                MaximumUsn = BitConverter.ToInt64(data, 24),
+                MaximumUsn = BitConverter.ToInt64(data, 32),
             };
         }
 
@@ -436,9 +436,13 @@ namespace CADGuard.Core
                                 continue;
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
-                            // 无法判型的子目录不进入扫描 stack
+                            // 无法判型的子目录不进入扫描 stack，但记入 errors（覆盖不完整）
+                            if (errors != null)
+                            {
+                                errors.Add(subDir + ": " + ex.GetType().Name);
+                            }
                             continue;
                         }
 
