@@ -102,9 +102,9 @@ namespace CADGuard.Core {
             List<HistoryEntry> entries = ReadFrom(path).Entries.ToList(); entries.Insert(0, entry); if (entries.Count > MaxEntries) entries.RemoveRange(MaxEntries, entries.Count - MaxEntries);
             // Oldest entries are also dropped while the file would pass the 8 MiB read cap, keeping
             // at least the new one; removing an entry removes its JSON and a comma.
-            long size = System.Text.Encoding.UTF8.GetByteCount(Serialize(entries));
-            while (entries.Count > 1 && size > LocalStoreIO.MaxStoreBytes) { size -= System.Text.Encoding.UTF8.GetByteCount(EntryJson(entries[entries.Count - 1])) + 1; entries.RemoveAt(entries.Count - 1); }
-            LocalStoreIO.WriteAllTextAtomic(path, Serialize(entries));
+            string json = Serialize(entries); long size = System.Text.Encoding.UTF8.GetByteCount(json);
+            if (size > LocalStoreIO.MaxStoreBytes) { while (entries.Count > 1 && size > LocalStoreIO.MaxStoreBytes) { size -= System.Text.Encoding.UTF8.GetByteCount(EntryJson(entries[entries.Count - 1])) + 1; entries.RemoveAt(entries.Count - 1); } json = Serialize(entries); }
+            LocalStoreIO.WriteAllTextAtomic(path, json);
         }
         private static string Serialize(IList<HistoryEntry> entries) => "{\"schema\":1,\"entries\":[" + string.Join(",", entries.Select(EntryJson)) + "]}";
         /// <summary>

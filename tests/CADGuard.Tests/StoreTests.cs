@@ -30,11 +30,12 @@ namespace CADGuard.Tests
             var path = Path.Combine(Root, "history.json");
             var hotspots = Enumerable.Range(0, 500).Select(i => "D:\\设计院\\2026 项目图纸\\住宅楼 " + i + "\\结构\\标准层平面图\\" + new string('x', 80)).ToList();
             HistoryStore.AppendTo(path, new HistoryEntry(DateTime.UtcNow.AddDays(-1), HistoryEntry.KindClean, new[] { "D" }, 0, null, null, 0, hotspots, 1));
+            const string prefix = "{\"schema\":1,\"entries\":[";
             var one = File.ReadAllText(path);
-            var entry = one.Substring(23, one.Length - 25);
+            var entry = one.Substring(prefix.Length, one.Length - prefix.Length - "]}".Length);
             // As many of these entries as stay just under the 8 MiB read cap, written as appends leave them.
             var count = (8 * 1024 * 1024 - 100) / (System.Text.Encoding.UTF8.GetByteCount(entry) + 1);
-            File.WriteAllText(path, "{\"schema\":1,\"entries\":[" + string.Join(",", Enumerable.Repeat(entry, count)) + "]}");
+            File.WriteAllText(path, prefix + string.Join(",", Enumerable.Repeat(entry, count)) + "]}");
 
             HistoryStore.AppendTo(path, new HistoryEntry(DateTime.UtcNow, HistoryEntry.KindRecheck, null, 0, null, null, 1, hotspots, 1));
             var read = HistoryStore.ReadFrom(path);
